@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading;
+using VelreNor.IO;
+using VelreNor.Util;
+using Xunit;
+
+namespace VelreNor.Tests
+{
+	public class UssimoTransportTests
+	{
+		List<string> lines = new List<string>();
+		Exception closedWith;
+		ManualResetEvent closed = new ManualResetEvent(false);
+
+		void RunToClose(Stream stream)
+		{
+			UssimoTransport transport = new UssimoTransport(stream);
+			transport.LineArrived += delegate(DateTime time, string line) { lines.Add(line); };
+			transport.Closed += delegate(Exception exc) { closedWith = exc; closed.Set(); };
+			transport.Start();
+			Assert.True(closed.WaitOne(5000), "Closed was not raised");
+		}
+
+		[Fact]
+		public void SplitsLinesDropsEmptyOnesAndClosesAtTheEnd()
+		{
+			// The 65536-byte read buffer fills in the middle of "split", so it comes in two reads.
+			string text = "a {0} b\r\n" + new string('\n', 65536 - 9 - 3) + "split\r\n";
+			RunToClose(new MemoryStream(Encoding.ASCII.GetBytes(text)));
+			Assert.Equal(new string[] { "a {0} b", "split" }, lines);
+			Assert.Null(closedWith);
+		}
+
+		[Fact]
+		public void AFailingHandlerDoesNotStopTheLines()
+		{
+			List<Exception> unhandled = new List<Exception>();
+			Action<Exception> collect = delegate(Exception exc) { unhandled.Add(exc); };
+			ThreadPooling.UnhandledThreadPoolException += collect;
+			try
+			{
+				lines.Add("before");
+				UssimoTransport transport = new UssimoTransport(new MemoryStream(Encoding.ASCII.GetBytes("boom\nnext\n")));
+				transport.LineArrived += delegate(DateTime time, string line)
+				{
+					if (line == "boom") { throw new InvalidOperationException(line); }
+					lines.Add(line);
+				};
+				transport.Closed += delegate(Exception exc) { closed.Set(); };
+				transport.Start();
+				Assert.True(closed.WaitOne(5000), "Closed was not raised");
+			}
+			finally
+			{
+				ThreadPooling.UnhandledThreadPoolException -= collect;
+			}
+			Assert.Equal("boom", Assert.Single(unhandled).Message);
+			Assert.Equal(new string[] { "before", "next" }, lines);
+		}
+
+		[Fact]
+		public void AFailingReadClosesWithItsException()
+		{
+			MemoryStream stream = new MemoryStream();
+			stream.Dispose();
+			RunToClose(stream);
+			Assert.IsType<ObjectDisposedException>(closedWith);
+		}
+	}
+}
