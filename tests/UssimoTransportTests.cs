@@ -42,7 +42,6 @@ namespace VelreNor.Tests
 			ThreadPooling.UnhandledThreadPoolException += collect;
 			try
 			{
-				lines.Add("before");
 				UssimoTransport transport = new UssimoTransport(new MemoryStream(Encoding.ASCII.GetBytes("boom\nnext\n")));
 				transport.LineArrived += delegate(DateTime time, string line)
 				{
@@ -58,7 +57,7 @@ namespace VelreNor.Tests
 				ThreadPooling.UnhandledThreadPoolException -= collect;
 			}
 			Assert.Equal("boom", Assert.Single(unhandled).Message);
-			Assert.Equal(new string[] { "before", "next" }, lines);
+			Assert.Equal(new string[] { "next" }, lines);
 		}
 
 		[Fact]

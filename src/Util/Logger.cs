@@ -47,7 +47,7 @@ namespace VelreNor.Util
 
         private static string Format(string format, object[] args)
         {
-            return args == null || args.Length == 0 ? format : String.Format(format, args);
+            return args.Length == 0 ? format : String.Format(format, args);
         }
 
         private void Raise(bool fine, bool error, Exception exception, string category, string message)
