@@ -13,20 +13,19 @@
 
 typedef int BOOL;
 
-/* Win32SerialPort.DCB as .NET marshals it, not Windows' own DCB: Parity and StopBits hold
-   System.IO.Ports enum values, and each char is one byte. */
+/* Windows' own DCB, 28 bytes. */
 typedef struct {
 	uint32_t DCBLength;
 	uint32_t BaudRate;
 	uint32_t Flags;
-	uint32_t wReserved;
-	uint32_t XonLim;
-	uint32_t XoffLim;
+	uint16_t wReserved;
+	uint16_t XonLim;
+	uint16_t XoffLim;
 	uint8_t ByteSize;
-	int32_t Parity;   /* None, Odd, Even, Mark, Space */
-	int32_t StopBits; /* None, One, Two, OnePointFive */
+	uint8_t Parity;   /* 0 to 4: none, odd, even, mark, space */
+	uint8_t StopBits; /* 0 to 2: one, one and a half, two */
 	char XonChar, XoffChar, ErrorChar, EofChar, EvtChar;
-	uint32_t wReserved1;
+	uint16_t wReserved1;
 } DCB;
 
 typedef struct {
@@ -105,7 +104,7 @@ BOOL GetCommState(intptr_t handle, DCB *dcb)
 	if (!(t.c_cflag & PARENB)) { dcb->Parity = 0; }
 	else if (t.c_cflag & CMSPAR) { dcb->Parity = (t.c_cflag & PARODD) ? 3 : 4; }
 	else { dcb->Parity = (t.c_cflag & PARODD) ? 1 : 2; }
-	dcb->StopBits = (t.c_cflag & CSTOPB) ? 2 : 1;
+	dcb->StopBits = (t.c_cflag & CSTOPB) ? 2 : 0;
 	return 1;
 }
 
@@ -126,7 +125,7 @@ BOOL SetCommState(intptr_t handle, const DCB *dcb)
 	if (dcb->Parity != 0) { t.c_cflag |= PARENB; }
 	if (dcb->Parity == 1 || dcb->Parity == 3) { t.c_cflag |= PARODD; }
 	if (dcb->Parity >= 3) { t.c_cflag |= CMSPAR; }
-	if (dcb->StopBits >= 2) { t.c_cflag |= CSTOPB; } /* 1.5 has no POSIX form and gives two */
+	if (dcb->StopBits >= 1) { t.c_cflag |= CSTOPB; } /* 1.5 has no POSIX form and gives two */
 	cfsetispeed(&t, speed);
 	cfsetospeed(&t, speed);
 	return tcsetattr((int)handle, TCSANOW, &t) == 0;

@@ -12,7 +12,8 @@ using Xunit;
 namespace VelreNor.Tests
 {
 	/// <summary>
-	/// A socat null-modem pair: the library opens Near, and the test is the device at Far.
+	/// A socat null-modem pair: the library opens Near, and the test is the device at Far. Near
+	/// starts with two stop bits, so that a test can see Open set one.
 	/// </summary>
 	public class NullModem : IDisposable
 	{
@@ -27,7 +28,7 @@ namespace VelreNor.Tests
 			Directory.CreateDirectory(folder);
 			Near = Path.Combine(folder, "near");
 			string far = Path.Combine(folder, "far");
-			socat = Process.Start("socat", String.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", Near, far));
+			socat = Process.Start("socat", String.Format("pty,raw,echo=0,cstopb=1,link={0} pty,raw,echo=0,link={1}", Near, far));
 			Stopwatch waited = Stopwatch.StartNew();
 			while (!(File.Exists(Near) && File.Exists(far)))
 			{
@@ -50,6 +51,19 @@ namespace VelreNor.Tests
 			Task reading = Task.Run(delegate { device.ReadExactly(bytes, 0, count); });
 			Assert.True(reading.Wait(5000), "the device end did not receive " + count + " bytes");
 			return Encoding.ASCII.GetString(bytes);
+		}
+
+		/// <summary>
+		/// Near's line settings, as stty -a prints them.
+		/// </summary>
+		public string NearSettings()
+		{
+			ProcessStartInfo start = new ProcessStartInfo("stty", "-a -F " + Near);
+			start.RedirectStandardOutput = true;
+			using (Process stty = Process.Start(start))
+			{
+				return stty.StandardOutput.ReadToEnd();
+			}
 		}
 
 		public void Dispose()

@@ -16,6 +16,9 @@ namespace VelreNor.Tests
 			{
 				Win32SerialPort port = new Win32SerialPort(modem.Near);
 				port.Open();
+				string settings = modem.NearSettings();
+				Assert.Contains("speed 115200 baud", settings);
+				Assert.Contains(" -cstopb ", settings);
 				byte[] written = Encoding.ASCII.GetBytes("ping");
 				Assert.True(port.Write(written, 4));
 				Assert.Equal("ping", modem.Receive(4));

@@ -40,19 +40,19 @@ namespace VelreNor.IO
 			internal UInt32 BaudRate;
 			System.Collections.Specialized.BitVector32 Flags;
 			[CLSCompliant(false)]
-			private UInt32 wReserved;
-			internal UInt32 XonLim;
-			internal UInt32 XoffLim;
+			private UInt16 wReserved;
+			internal UInt16 XonLim;
+			internal UInt16 XoffLim;
 			internal Byte ByteSize;
-			internal Parity Parity;
-			internal StopBits StopBits;
+			internal Byte Parity;
+			internal Byte StopBits;
 			internal Char XonChar;
 			internal Char XoffChar;
 			internal Char ErrorChar;
 			internal Char EofChar;
 			internal Char EvtChar;
 			[CLSCompliant(false)]
-			private UInt32 wReserved1;
+			private UInt16 wReserved1;
 			private static readonly int fBinary;
 			private static readonly int fParity;
 			private static readonly int fOutxCtsFlow;
@@ -417,6 +417,8 @@ namespace VelreNor.IO
 		// constants for EscapeCommFunction
 		private const int SETDTR = 5;
 		private const int CLRDTR = 6;
+		// The native DCB's code for one stop bit; StopBits.One is 1, which natively means 1.5.
+		private const Byte ONESTOPBIT = 0;
 
 		/// <summary>
 		/// Zero until Open has run.
@@ -479,11 +481,14 @@ namespace VelreNor.IO
 			// Fixed at 115200 baud, 8 data bits, no parity and one stop bit. These match
 			// SerialStream's Default fields, which this method does not read.
 			dcb.BaudRate = 115200;
-			dcb.Parity = Parity.None;
-			dcb.StopBits = StopBits.One;
+			dcb.Parity = (Byte)Parity.None;
+			dcb.StopBits = ONESTOPBIT;
 			dcb.ByteSize = 8;
 
-			SetCommState(portHandle, ref dcb);
+			if (!SetCommState(portHandle, ref dcb))
+			{
+				throw new IOException("SetCommState failed.");
+			}
 			logger.LogFine("SerialParameters", "PortHandle:{0}, RtsControl:{1}, DtrControl:{2}, BaudRate:{3}, Parity:{4}, StopBits:{5}, ByteSize:{6}", 
 				portHandle, dcb.RtsControl, dcb.DtrControl, dcb.BaudRate, dcb.Parity, dcb.StopBits, dcb.ByteSize);
 
