@@ -60,6 +60,29 @@ namespace VelreNor.Tests
 			Assert.Equal(new string[] { "next" }, lines);
 		}
 
+		/// <summary>
+		/// Holds back the line "first" for a while, so that a second sender would overtake it.
+		/// </summary>
+		class SlowFirstLine : MemoryStream
+		{
+			public override void Write(byte[] buffer, int offset, int count)
+			{
+				if (Encoding.ASCII.GetString(buffer, offset, count) == "first\r\n") { Thread.Sleep(300); }
+				base.Write(buffer, offset, count);
+			}
+		}
+
+		[Fact]
+		public void LinesAreSentInTheOrderWritten()
+		{
+			SlowFirstLine stream = new SlowFirstLine();
+			UssimoTransport transport = new UssimoTransport(stream);
+			transport.WriteLine("first");
+			transport.WriteLine("second");
+			for (int waited = 0; stream.Length < 15 && waited < 5000; waited += 10) { Thread.Sleep(10); }
+			Assert.Equal("first\r\nsecond\r\n", Encoding.ASCII.GetString(stream.ToArray()));
+		}
+
 		[Fact]
 		public void AFailingReadClosesWithItsException()
 		{

@@ -28,6 +28,8 @@ namespace VelreNor.IO
 		byte[] buffer = new byte[65536];
 		StringBuilder sb = new StringBuilder();
 		Queue<string> lineQueue = new Queue<string>();
+		// Set while a work item is sending lineQueue; guarded by lineQueue.
+		bool sending;
 
 		bool disposed;
 		Stream stream;
@@ -114,24 +116,31 @@ namespace VelreNor.IO
 			lock (lineQueue)
 			{
 				lineQueue.Enqueue(nextLine);
+				// One work item at a time sends the queued lines, in order.
+				if (sending) { return; }
+				sending = true;
 			}
 			// Returns before sending. A write failure closes the whole transport.
 			ThreadPooling.QueueUserWorkItem(delegate
 				{
-					string transmitting;
-					lock (lineQueue)
+					while (true)
 					{
-						transmitting = lineQueue.Dequeue();
-					}
-					logger.LogFine("SendingLine", transmitting);
-					byte[] bytes = Encoding.UTF8.GetBytes(transmitting + "\r\n");
-					try
-					{
-						stream.Write(bytes, 0, bytes.Length);
-					}
-					catch (Exception exc)
-					{
-						DoDispose(exc);
+						string transmitting;
+						lock (lineQueue)
+						{
+							if (lineQueue.Count == 0) { sending = false; return; }
+							transmitting = lineQueue.Dequeue();
+						}
+						logger.LogFine("SendingLine", transmitting);
+						byte[] bytes = Encoding.UTF8.GetBytes(transmitting + "\r\n");
+						try
+						{
+							stream.Write(bytes, 0, bytes.Length);
+						}
+						catch (Exception exc)
+						{
+							DoDispose(exc);
+						}
 					}
 				});
 		}
