@@ -44,6 +44,7 @@ namespace VelreNor.Tests
 			[DoNotTrace]
 			public string Hidden { get { return "h"; } }
 			public string Broken { get { throw new InvalidOperationException(); } }
+			public Sample Other { get; set; }
 		}
 
 		[Fact]
@@ -57,7 +58,10 @@ namespace VelreNor.Tests
 			Assert.Equal("{ \"k\" : 2 }", Tracer.Serialise(new Dictionary<string, int> { { "k", 2 } }));
 			Assert.Equal("42", Tracer.Serialise(42));
 			Assert.Equal("\"2010-03-05T14:07:09\"", Tracer.Serialise(new DateTime(2010, 3, 5, 14, 7, 9, 123)));
-			Assert.Equal("{ \"X\" : 1, \"Broken\" : null }", Tracer.Serialise(new Sample()));
+			Sample parent = new Sample();
+			parent.Other = new Sample();
+			parent.Other.Other = parent;
+			Assert.Equal("{ \"X\" : 1, \"Broken\" : null, \"Other\" : { \"X\" : 1, \"Broken\" : null, \"Other\" : null } }", Tracer.Serialise(parent));
 		}
 
 		[Fact]

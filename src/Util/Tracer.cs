@@ -49,6 +49,10 @@ namespace VelreNor.Util
         private static Dictionary<Type, IList<PropertyInfo>> staticPropertiesByType
             = new Dictionary<Type, IList<PropertyInfo>>();
 
+        // The objects whose properties this thread is writing, outermost first.
+        [ThreadStatic]
+        private static List<object> objectsInProgress;
+
         #endregion
 
         #region trace helpers
@@ -88,7 +92,7 @@ namespace VelreNor.Util
             }
 
             Type t = obj.GetType();
-            if (t.IsPrimitive)
+            if (t.IsPrimitive || t.IsEnum || obj is decimal)
             {
                 return obj.ToString();
             }
@@ -172,35 +176,53 @@ namespace VelreNor.Util
                     staticPropertiesByType[objType] = propertyInfos;
                 }
             }
+            // A back-reference to an object still being written, such as a child's parent, is
+            // written as null, so a graph with a cycle does not recurse without end.
+            if (objectsInProgress == null)
+            {
+                objectsInProgress = new List<object>();
+            }
+            if (objectsInProgress.Any(o => ReferenceEquals(o, obj)))
+            {
+                return "null";
+            }
+            objectsInProgress.Add(obj);
             StringBuilder sb = new StringBuilder();
             sb.Append("{ ");
             Boolean firstTime = true;
             int n = propertyInfos.Count;
-            for (int i = 0; i < n; ++i)
+            try
             {
-                if (firstTime)
+                for (int i = 0; i < n; ++i)
                 {
-                    firstTime = false;
-                }
-                else
-                {
-                    sb.Append(", ");
-                }
-                PropertyInfo pinfo = propertyInfos[i];
-                string key = pinfo.Name;
+                    if (firstTime)
+                    {
+                        firstTime = false;
+                    }
+                    else
+                    {
+                        sb.Append(", ");
+                    }
+                    PropertyInfo pinfo = propertyInfos[i];
+                    string key = pinfo.Name;
 
-                object value;
-                try
-                {
-                    // A getter that throws must not stop the trace, so its value is written as
-                    // null instead.
-                    value = pinfo.GetValue(obj, null);
+                    object value;
+                    try
+                    {
+                        // A getter that throws must not stop the trace, so its value is written as
+                        // null instead.
+                        value = pinfo.GetValue(obj, null);
+                    }
+                    catch (Exception)
+                    {
+                        value = null;
+                    }
+                    sb.AppendFormat("\"{0}\" : {1}", key, Serialise(value));
                 }
-                catch (Exception)
-                {
-                    value = null;
-                }
-                sb.AppendFormat("\"{0}\" : {1}", key, Serialise(value));
+            }
+            finally
+            {
+                objectsInProgress.RemoveAt(objectsInProgress.Count - 1);
             }
             sb.Append(firstTime ? "}" : " }");
             string result = sb.ToString();
