@@ -76,10 +76,10 @@ namespace VelreNor.IO
                             //Block until we've got data
                             serialPort.BlockUntilBytesAvailable(50);
                             byte[] buffer = new byte[16];
-                            UInt32 bytesRead2;
-                            serialPort.Read(buffer, (UInt32)buffer.Length, out bytesRead2);
-                            if (bytesRead2 == 0) { break; } //shouldn't happen since we checked, but don't want to do this forever.
-                            bytesReadTotal += bytesRead2;
+                            UInt32 bytesRead;
+                            serialPort.Read(buffer, (UInt32)buffer.Length, out bytesRead);
+                            if (bytesRead == 0) { break; } //shouldn't happen since we checked, but don't want to do this forever.
+                            bytesReadTotal += bytesRead;
                         }
                     }
                     catch (Exception) { }
