@@ -555,8 +555,7 @@ namespace VelreNor.IO
 		public bool Read(Byte[] buffer, UInt32 bytesToRead, out UInt32 bytesRead)
 		{
 			if (disposed) { throw new IOException("This port is already closed."); }
-			bool result = false;
-			result = ReadFile(portHandle, buffer, bytesToRead, out bytesRead, new IntPtr(0));
+			bool result = ReadFile(portHandle, buffer, bytesToRead, out bytesRead, IntPtr.Zero);
 			if (bytesRead == 0) { throw new IOException("Zero bytes were read."); }
 			return result;
 		} // End Read()
@@ -605,7 +604,7 @@ namespace VelreNor.IO
 			// bytesToWrite is unsigned, so this only rejects zero.
 			if (bytesToWrite <= 0) { throw new IOException("Cannot write 0 bytes."); }
 			UInt32 bytesWritten;
-			if (!WriteFile(portHandle, buffer, bytesToWrite, out bytesWritten, new IntPtr(0))) { throw new IOException("Failed to write the buffer."); }
+			if (!WriteFile(portHandle, buffer, bytesToWrite, out bytesWritten, IntPtr.Zero)) { throw new IOException("Failed to write the buffer."); }
 			// A short write is treated as a failure.
 			if (bytesWritten != bytesToWrite) {
 				throw new IOException("A full buffer was not written."); }
