@@ -46,7 +46,7 @@ namespace VelreNor.Util
     {
         #region class variables
 
-        private static Dictionary<Type, IList<PropertyInfo>> staticPropertiesByType
+        private static Dictionary<Type, IList<PropertyInfo>> propertiesByType
             = new Dictionary<Type, IList<PropertyInfo>>();
 
         // The objects whose properties this thread is writing, outermost first.
@@ -163,9 +163,9 @@ namespace VelreNor.Util
 
             IList<PropertyInfo> propertyInfos;
 
-            lock (staticPropertiesByType)
+            lock (propertiesByType)
             {
-                if (!staticPropertiesByType.TryGetValue(objType, out propertyInfos))
+                if (!propertiesByType.TryGetValue(objType, out propertyInfos))
                 {
                     // Property lists are reflected once per type and cached under the lock;
                     // members marked DoNotTrace are left out, so later attribute changes on a
@@ -173,7 +173,7 @@ namespace VelreNor.Util
                     propertyInfos = objType.GetProperties(BindingFlags.Public|BindingFlags.Instance)
                         .Where(p => p.CanRead&&
                             !p.GetCustomAttributes(true).Any(a => a is DoNotTrace)).ToList();
-                    staticPropertiesByType[objType] = propertyInfos;
+                    propertiesByType[objType] = propertyInfos;
                 }
             }
             // A back-reference to an object still being written, such as a child's parent, is
@@ -225,8 +225,7 @@ namespace VelreNor.Util
                 objectsInProgress.RemoveAt(objectsInProgress.Count - 1);
             }
             sb.Append(firstTime ? "}" : " }");
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
     }
 }
